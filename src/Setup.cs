@@ -11,7 +11,7 @@ namespace Quaderen
     internal static class Setup
     {
         // Hardcoded server — niet typen door de gebruiker.
-        private const string Server = "https://quaderen.example";
+        private static readonly string Server = Environment.GetEnvironmentVariable("QUADEREN_SERVER") ?? "https://quaderen.example";
 
         [STAThread]
         private static void Main()

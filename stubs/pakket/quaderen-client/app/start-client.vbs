@@ -1,0 +1,1 @@
+' Start de Quaderen-client.
