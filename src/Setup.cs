@@ -181,6 +181,7 @@ namespace Quaderen
                     pst2.RedirectStandardOutput = true; pst2.RedirectStandardError = true;
                     using (var pr = Process.Start(pst2))
                     {
+                        var fouten = pr.StandardError.ReadToEndAsync();
                         int onder = 68;
                         string regel;
                         while ((regel = pr.StandardOutput.ReadLine()) != null)
@@ -193,7 +194,7 @@ namespace Quaderen
                             else { onder++; if (onder > 94) onder = 94; if (onder % 3 == 0) Zet("Bezig met installeren…", onder); }
                         }
                         pr.WaitForExit();
-                        if (pr.ExitCode != 0) { var fout = pr.StandardError.ReadToEnd(); throw new Exception(fout.Length > 0 ? fout : "Installatie mislukt."); }
+                        if (pr.ExitCode != 0) { var fout = fouten.Result; throw new Exception(fout.Length > 0 ? fout : "Installatie mislukt."); }
                     }
 
                     Zet("Starter zetten…", 98);

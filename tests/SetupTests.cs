@@ -44,6 +44,13 @@ namespace Quaderen.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(_map, "download", "Start-Quaderen.exe")), File.ReadAllBytes(starter));
             Assert.Contains(starter, File.ReadAllText(Snelkoppeling));
             scherm.Klik();
+
+            // Waarschuwingen die de foutstroom vullen houden de installatie niet op.
+            Serveer(map => WijzigPakket(map, Script, "[Console]::Error.Write('waarschuwing ' * 20000); 'Klaar.'"));
+            scherm = new Scherm();
+            Assert.Equal("Start Quaderen", scherm.Knop);
+            Assert.Contains("Afronden…", scherm.Teksten);
+            scherm.Klik();
         }
 
         [Fact]
